@@ -189,7 +189,7 @@ namespace RequestGenerator
                     Dictionary<String, String> variables = GetQueryParameters(urlParts[5]);
 
                     CryptoServiceProvider csp = CryptoServiceProviders.GetCSP(variables["CSP"]);
-                    if (csp.ContainerType == CryptoServiceProvider.CryptoSoftwareOrHardware.CRYPTO_API)
+                    if (csp.ContainerType == ContainerType.PKCS11)
                     {
                         string tokenserial = CertBouncyCastle.GetTokenSerial(csp, true);
                         return tokenserial.Replace('\0', ' ').Trim();
@@ -216,7 +216,7 @@ namespace RequestGenerator
                     Dictionary<String, String> variables = GetQueryParameters(urlParts[5]);
 
                     CryptoServiceProvider csp = CryptoServiceProviders.GetCSP(variables["CSP"]);
-                    if (csp.ContainerType == CryptoServiceProvider.CryptoSoftwareOrHardware.CRYPTO_API)
+                    if (csp.ContainerType == ContainerType.PKCS11)
                     {
                         string tokenserial = CertBouncyCastle.GetTokenSerial(csp, false);
                         return tokenserial.Replace('\0', ' ').Trim();
@@ -242,7 +242,7 @@ namespace RequestGenerator
                     Dictionary<String, String> variables = GetQueryParameters(urlParts[5]);
 
                     CryptoServiceProvider csp = CryptoServiceProviders.GetCSP(variables["CSP"]);
-                    if (csp.ContainerType == CryptoServiceProvider.CryptoSoftwareOrHardware.CRYPTO_API)
+                    if (csp.ContainerType == ContainerType.PKCS11)
                     {
                         String pin = "";
                         if (variables.ContainsKey("PIN"))
@@ -270,7 +270,7 @@ namespace RequestGenerator
                     Dictionary<String, String> variables = GetQueryParameters(urlParts[5]);
 
                     CryptoServiceProvider csp = CryptoServiceProviders.GetCSP(variables["CSP"]);
-                    if (csp.ContainerType == CryptoServiceProvider.CryptoSoftwareOrHardware.CRYPTO_API)
+                    if (csp.ContainerType == ContainerType.PKCS11)
                     {
                         String pin = "";
                         if (variables.ContainsKey("PIN"))
@@ -299,7 +299,7 @@ namespace RequestGenerator
 
                     CryptoServiceProvider csp = CryptoServiceProviders.GetCSP(variables["CSP"]);
 
-                    if (csp.ContainerType == CryptoServiceProvider.CryptoSoftwareOrHardware.CRYPTO_API)
+                    if (csp.ContainerType == ContainerType.PKCS11)
                     {
                         String pin = "";
                         if (variables.ContainsKey("PIN"))
@@ -391,7 +391,7 @@ namespace RequestGenerator
                     Log.Add("CreateCSR", "Before CreateRequest");
                     
                     String cert;
-                    if (cd.CSP.ContainerType == CryptoServiceProvider.CryptoSoftwareOrHardware.CRYPTO_API)
+                    if (cd.CSP.ContainerType == ContainerType.PKCS11)
                     {
                         cert = CertBouncyCastle.CreateRequest(cd);
                     }
@@ -430,7 +430,7 @@ namespace RequestGenerator
                     Int32 result;
                     CryptoServiceProvider csp = CryptoServiceProviders.GetCSP(variables["CSP"]);
 
-                    if (csp.ContainerType == CryptoServiceProvider.CryptoSoftwareOrHardware.CRYPTO_API)
+                    if (csp.ContainerType == ContainerType.PKCS11)
                     {
                         result = CertBouncyCastle.InstallCert(csp, variables["cert"], pin);
                     }
