@@ -21,5 +21,8 @@ if [ -z "${DISPLAY:-}" ]; then
         sleep 1
     fi
 fi
+# Mono names another process after its runtime binary, so the runtime runs under the program's
+# name here: that is what the check for a copy already running looks for.
+cp -u "$(readlink -f "$(command -v mono)")" "$out/RequestGenerator"
 cd "$out"
-exec mono RequestGenerator.exe visible
+exec ./RequestGenerator RequestGenerator.exe visible
