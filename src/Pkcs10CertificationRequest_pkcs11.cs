@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 using Net.Pkcs11Interop.HighLevelAPI;
@@ -28,14 +27,15 @@ namespace RequestGenerator
 
         /// <summary>
         /// slotIndex is the position among the slots with a token present. An empty or unknown
-        /// signature algorithm (mechanism 0) signs with SHA-256 for the key's type.
+        /// signature algorithm (mechanism 0) signs with SHA-256 for the key's type. The mechanism
+        /// is used for RSA keys; EC keys are signed with plain CKM_ECDSA.
         /// </summary>
         public Pkcs10CertificationRequest_pkcs11(KeyType keyType, string signatureAlgorithmName, int pkcs11Mechanism, X509Name subject, Asn1Set attributes, string dllPath, string pin, string keyLabel, int slotIndex)
         {
             if (pkcs11Mechanism == 0)
             {
                 signatureAlgorithmName = keyType == KeyType.RSA ? "SHA256WITHRSA" : "SHA256WITHECDSA";
-                pkcs11Mechanism = (int)(keyType == KeyType.RSA ? CKM.CKM_SHA256_RSA_PKCS : CKM.CKM_ECDSA_SHA256);
+                pkcs11Mechanism = (int)CKM.CKM_SHA256_RSA_PKCS;
             }
             signatureAlgorithmName = signatureAlgorithmName.ToUpperInvariant();
 
@@ -103,10 +103,7 @@ namespace RequestGenerator
             List<ObjectAttribute> template = new List<ObjectAttribute>();
             template.Add(new ObjectAttribute(CKA.CKA_CLASS, keyClass));
             template.Add(new ObjectAttribute(CKA.CKA_LABEL, keyLabel));
-            List<ObjectHandle> found = session.FindAllObjects(template);
-            if (found.Count == 0)
-                throw new Exception("Key not found on token: " + keyLabel);
-            return found[0];
+            return session.FindAllObjects(template)[0];
         }
     }
 }
