@@ -474,7 +474,7 @@ namespace RequestGenerator
                                         CryptoTools.GetSubjectFields(_cert.SubjectDN, ref resp);
 
                                         resp.CertExtendedKeyUsages = new List<string>();
-                                        foreach (var oid in _cert.GetExtendedKeyUsage())
+                                        foreach (var oid in _cert.GetExtendedKeyUsage() ?? new List<object>())
                                         {
                                             resp.CertExtendedKeyUsages.Add(oid.ToString());
                                         }

@@ -77,9 +77,9 @@ namespace RequestGenerator.Tests
 
         /// <summary>
         /// Issues a certificate by the test CA for the subject "CN=..., O=..., C=AZ" and key, with the
-        /// client authentication and document signing extended key usages.
+        /// client authentication and document signing extended key usages unless told otherwise.
         /// </summary>
-        public static X509Certificate Issue(string subject, AsymmetricKeyParameter publicKey)
+        public static X509Certificate Issue(string subject, AsymmetricKeyParameter publicKey, bool extendedKeyUsages = true)
         {
             X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
             generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
@@ -88,8 +88,9 @@ namespace RequestGenerator.Tests
             generator.SetNotBefore(DateTime.UtcNow.AddMinutes(-1));
             generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
             generator.SetPublicKey(publicKey);
-            generator.AddExtension(X509Extensions.ExtendedKeyUsage, false,
-                new DerSequence(KeyPurposeID.IdKPClientAuth, new DerObjectIdentifier("1.3.6.1.4.1.311.10.3.12")));
+            if (extendedKeyUsages)
+                generator.AddExtension(X509Extensions.ExtendedKeyUsage, false,
+                    new DerSequence(KeyPurposeID.IdKPClientAuth, new DerObjectIdentifier("1.3.6.1.4.1.311.10.3.12")));
             return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", CaKey.Private));
         }
     }

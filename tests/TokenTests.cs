@@ -118,6 +118,14 @@ namespace RequestGenerator.Tests
             info = Info("tokeninfowithcert");
             Assert.Equal(4, info.ErrorCode);
             Assert.Equal("Tokendə bir sertifikat olmalıdır. (Token must contain one certificate)", info.ErrorMessage);
+
+            // A certificate with no extended key usage extension lists none.
+            TestToken.Clear();
+            TestToken.Store(TestToken.Issue(User, TestToken.NewRsaKey().Public, false));
+            info = Info("tokeninfowithcert");
+            Assert.Equal(0, info.ErrorCode);
+            Assert.Empty(info.CertExtendedKeyUsages);
+            Assert.False(info.CertHasDocumentSigningEKU);
         }
 
         [Fact]
