@@ -704,12 +704,12 @@ namespace RequestGenerator
             if (UserType == 2)
             {
                 subject = string.Format("CN={6},SERIALNUMBER={5},E={4},GN={2},SN={1},C={3},dnQualifier={0}",
-                                       UserType, Surname, Givenname, Country, Email, SerialNumber, CN);
+                                       UserType, EscapeDNValue(Surname), EscapeDNValue(Givenname), EscapeDNValue(Country), EscapeDNValue(Email), EscapeDNValue(SerialNumber), EscapeDNValue(CN));
             }
             else if ((UserType == 1) || (UserType == 3) || (UserType == 4) || (UserType == 5))
             {
                 subject = string.Format("CN={6},SERIALNUMBER={5},O={8},OU={7},E={4},GN={2},SN={1},C={3},dnQualifier={0}",
-                       UserType, Surname, Givenname, Country, Email, SerialNumber, CN, OU, O);
+                       UserType, EscapeDNValue(Surname), EscapeDNValue(Givenname), EscapeDNValue(Country), EscapeDNValue(Email), EscapeDNValue(SerialNumber), EscapeDNValue(CN), EscapeDNValue(OU), EscapeDNValue(O));
             }
 
             string csrCertificate = "";
@@ -735,9 +735,6 @@ namespace RequestGenerator
                 string dllPath = request.CSP.Dll;
 
                 Log.Add("CreateCSR", "Before create csr request", "", false);
-                // Semicolons in the input become separators too, so a ';' or ',' inside a field
-                // value splits it into another attribute.
-                subject = subject.Replace(';', ',');
                 // The short keys are rewritten to the long names before parsing, so the parser
                 // reads them as dnQualifier, given name and surname. GN and SN are only matched
                 // after a comma, which always holds here because CN comes first.
@@ -777,6 +774,15 @@ namespace RequestGenerator
             }
         }
 
+
+        /// <summary>
+        /// Puts a backslash before each character X509Name reads as syntax in a value (a backslash,
+        /// ',', '+' and '"'), so that e.g. "Acme, Inc" stays one value. A null value gives "".
+        /// </summary>
+        private static string EscapeDNValue(string value)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(value ?? "", "[\\\\,+\"]", "\\$0");
+        }
 
         /// <summary>
         /// Builds the PKCS#10 attribute set holding a pkcs-9 extensionRequest with one

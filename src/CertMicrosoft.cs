@@ -138,20 +138,18 @@ namespace RequestGenerator
                 if (nDN == 2)
                 {
                     subjectString = string.Format("CN={6},SERIALNUMBER={5},E={4},GN={2},SN={1},C={3},dnQualifier={0}",
-                            nDN, sn, givenname, country, email, serialNumber, CN);
+                            nDN, QuoteDNValue(sn), QuoteDNValue(givenname), QuoteDNValue(country), QuoteDNValue(email), QuoteDNValue(serialNumber), QuoteDNValue(CN));
                 }
                 else if (nDN == 1 | nDN == 3 | nDN == 4 | nDN == 5)
                 {
                     subjectString = string.Format("CN={6},SERIALNUMBER={5},O={8},OU={7},E={4},GN={2},SN={1},C={3},dnQualifier={0}",
-                            nDN, sn, givenname, country, email, serialNumber, CN, orgUnit, Org);
+                            nDN, QuoteDNValue(sn), QuoteDNValue(givenname), QuoteDNValue(country), QuoteDNValue(email), QuoteDNValue(serialNumber), QuoteDNValue(CN), QuoteDNValue(orgUnit), QuoteDNValue(Org));
                 }
 
                 Log.Add("CreateCSR", "objDN.Encode", "", false);
-                // Quoting is disabled and the comma is the RDN separator, so field values must not
-                // contain commas.
+                // The comma is the RDN separator; each value is quoted, so it may hold commas.
                 objDN.Encode(subjectString,
                     X500NameFlags.XCN_CERT_NAME_STR_NO_PLUS_FLAG |
-                    X500NameFlags.XCN_CERT_NAME_STR_NO_QUOTING_FLAG |
                     X500NameFlags.XCN_CERT_NAME_STR_COMMA_FLAG);
 
                 objPkcs10.Subject = objDN;
@@ -175,6 +173,15 @@ namespace RequestGenerator
                 Console.WriteLine();
                 return "";
             }
+        }
+
+        /// <summary>
+        /// Puts a value in double quotes, doubling any quote in it, so that e.g. "Acme, Inc" stays
+        /// one value. A null value is taken as empty.
+        /// </summary>
+        private static string QuoteDNValue(string value)
+        {
+            return "\"" + (value ?? "").Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>

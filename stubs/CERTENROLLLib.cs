@@ -10,6 +10,7 @@ global using X509KeyUsageFlags = CERTENROLLLib.X509KeyUsageFlags;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
@@ -69,7 +70,6 @@ namespace CERTENROLLLib
     public enum X500NameFlags
     {
         XCN_CERT_NAME_STR_NO_PLUS_FLAG = 0x1,
-        XCN_CERT_NAME_STR_NO_QUOTING_FLAG = 0x2,
         XCN_CERT_NAME_STR_COMMA_FLAG = 0x4
     }
 
@@ -169,18 +169,23 @@ namespace CERTENROLLLib
         internal X509Name Name;
 
         /// <summary>
-        /// Reads comma-separated KEY=value pairs, without quoting, keeping their order. The flags
-        /// are not looked at, as the caller always passes the same ones.
+        /// Reads comma-separated KEY=value pairs, keeping their order. A value in double quotes may
+        /// hold commas, and "" in it stands for one quote. The flags are not looked at, as the
+        /// caller always passes the same ones.
         /// </summary>
         public void Encode(string strName, X500NameFlags NameFlags)
         {
             IList oids = new ArrayList();
             IList values = new ArrayList();
-            foreach (string part in strName.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (Match part in Regex.Matches(strName, "([^=,]+)=(\"(?:[^\"]|\"\")*\"|[^,]*)"))
             {
-                int equals = part.IndexOf('=');
-                oids.Add(KeyToOid(part.Substring(0, equals).Trim()));
-                values.Add(part.Substring(equals + 1).Trim());
+                string value = part.Groups[2].Value.Trim();
+                if (value.StartsWith("\""))
+                {
+                    value = value.Substring(1, value.Length - 2).Replace("\"\"", "\"");
+                }
+                oids.Add(KeyToOid(part.Groups[1].Value.Trim()));
+                values.Add(value);
             }
             Name = new X509Name(oids, values);
         }

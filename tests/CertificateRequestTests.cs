@@ -20,7 +20,7 @@ namespace RequestGenerator.Tests
     /// </summary>
     public class CertificateRequestTests
     {
-        private const string Fields = "surname=Doe&givenname=John&country=AZ&email=john%40example.com&CN=John%20Doe&OU=IT&O=Org&serialnumber=AZE123";
+        private const string Fields = "surname=Doe&givenname=John&country=AZ&email=john%40example.com&CN=John%20Doe&OU=IT&O=Org%2C%20Inc%3B%20AZ&serialnumber=AZE123";
         private const string WindowsCsp = "CSP=Microsoft%20Enhanced%20RSA%20and%20AES%20Cryptographic%20Provider";
 
         public CertificateRequestTests()
@@ -60,7 +60,7 @@ namespace RequestGenerator.Tests
             Pkcs10CertificationRequest request = Request(TestToken.Csp + "&DN=1&" + Fields + "&PIN=" + TestToken.Pin + "&dnsNames=a.example,b.example&ipAddresses=127.0.0.1");
 
             // The name is parsed with reverse set, so it begins with the dnQualifier.
-            Assert.Equal(new[] { "1", "AZ", "Doe", "John", "john@example.com", "IT", "Org", "AZE123", "John Doe" }, Subject(request));
+            Assert.Equal(new[] { "1", "AZ", "Doe", "John", "john@example.com", "IT", "Org, Inc; AZ", "AZE123", "John Doe" }, Subject(request));
             Assert.Equal(2048, ((RsaKeyParameters)request.GetPublicKey()).Modulus.BitLength);
             Assert.Equal(PkcsObjectIdentifiers.Sha256WithRsaEncryption, request.SignatureAlgorithm.Algorithm);
             Assert.Equal(San, GeneralNames.GetInstance(RequestedExtensions(request).GetExtension(X509Extensions.SubjectAlternativeName).GetParsedValue()));
@@ -106,11 +106,12 @@ namespace RequestGenerator.Tests
         [Fact]
         public void CreatecsrInAWindowsProviderMakesARequestWithTheExtensions()
         {
-            // Values may hold '/' and '=': the query is put back together before it is read.
-            Pkcs10CertificationRequest request = Request(WindowsCsp + "&DN=2&" + Fields.Replace("CN=John%20Doe", "CN=Doe/John=1") + "&dnsNames=a.example,b.example&ipAddresses=127.0.0.1");
+            // Values may hold '/' and '=': the query is put back together before it is read. They
+            // may hold ',', ';' and '"' too.
+            Pkcs10CertificationRequest request = Request(WindowsCsp + "&DN=2&" + Fields.Replace("CN=John%20Doe", "CN=Doe%2C%20%22John%22%3B/1=1") + "&dnsNames=a.example,b.example&ipAddresses=127.0.0.1");
 
             // Written order, without O and OU for DN=2.
-            Assert.Equal(new[] { "Doe/John=1", "AZE123", "john@example.com", "John", "Doe", "AZ", "2" }, Subject(request));
+            Assert.Equal(new[] { "Doe, \"John\";/1=1", "AZE123", "john@example.com", "John", "Doe", "AZ", "2" }, Subject(request));
             Assert.Equal(X509Name.Surname, request.GetCertificationRequestInfo().Subject.GetOidList()[4]);
             Assert.Equal(2048, ((RsaKeyParameters)request.GetPublicKey()).Modulus.BitLength);
             Assert.Equal(PkcsObjectIdentifiers.Sha256WithRsaEncryption, request.SignatureAlgorithm.Algorithm);
