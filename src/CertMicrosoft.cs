@@ -282,21 +282,13 @@ namespace RequestGenerator
                 cert = cert.Trim();
                 byte[] rawCert = Convert.FromBase64String(cert);
 
-                // This is the current user's personal ("My") store. It is opened ReadWrite because
-                // the certificate is added to it.
-                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                store.Open(OpenFlags.ReadWrite);
-                try
-                {
-                    var x509cert = new X509Certificate2(rawCert);
-                    store.Add(x509cert);
-                }
-                finally
-                {
-                    // The store is closed even when parsing or Add throws. That exception then
-                    // reaches the outer catch and yields 500.
-                    store.Close();
-                }
+                // The response is matched to the request CreateRequest left behind, so the
+                // certificate goes into the current user's personal ("My") store linked to the key
+                // made for it. A certificate with no such request throws and yields 500.
+                CX509Enrollment objEnroll = new CX509EnrollmentClass();
+                objEnroll.Initialize(X509CertificateEnrollmentContext.ContextUser);
+                objEnroll.InstallResponse(InstallResponseRestrictionFlags.AllowUntrustedRoot,
+                    cert, EncodingType.XCN_CRYPT_STRING_BASE64, PIN);
 
                 int res = 0;
 

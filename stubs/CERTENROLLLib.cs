@@ -1,7 +1,8 @@
 // Stand-in for Windows' CertEnroll COM library (interop namespace CERTENROLLLib), so that
 // CertMicrosoft.cs builds and runs under Mono. It has only the types, members and enum values that
 // CertMicrosoft calls, and does the work with BouncyCastle: keys are generated and held in memory,
-// and the PKCS#10 request is built and signed here rather than by a Windows provider.
+// and the PKCS#10 request is built and signed here rather than by a Windows provider. An issued
+// certificate goes into Mono's "My" store with its RSA key.
 
 // CertMicrosoft.cs also imports System.Security.Cryptography.X509Certificates, which has its own
 // X509KeyUsageFlags; this alias makes the name there mean the CertEnroll one.
@@ -20,6 +21,8 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.Encoders;
+using Org.BouncyCastle.X509;
 
 namespace CERTENROLLLib
 {
@@ -41,6 +44,11 @@ namespace CERTENROLLLib
     public enum X509CertificateEnrollmentContext
     {
         ContextUser
+    }
+
+    public enum InstallResponseRestrictionFlags
+    {
+        AllowUntrustedRoot
     }
 
     /// <summary>
@@ -307,11 +315,23 @@ namespace CERTENROLLLib
     {
     }
 
+    public class CX509EnrollmentClass : CX509Enrollment
+    {
+    }
+
     public class CX509Enrollment
     {
         public string CertificateFriendlyName { get; set; }
 
         private CX509CertificateRequestPkcs10 request;
+
+        // The keys of the requests made and not yet answered, which Windows keeps in the user's
+        // request store; here only while the program runs.
+        private static readonly List<CX509PrivateKey> Pending = new List<CX509PrivateKey>();
+
+        public void Initialize(X509CertificateEnrollmentContext Context)
+        {
+        }
 
         public void InitializeFromRequest(CX509CertificateRequestPkcs10 pRequest)
         {
@@ -339,7 +359,61 @@ namespace CERTENROLLLib
 
             Pkcs10CertificationRequest pkcs10 = new Pkcs10CertificationRequest(signatureAlgorithm,
                 request.Subject.Name, keyPair.Public, attributes, keyPair.Private);
+            lock (Pending)
+            {
+                Pending.Add(request.PrivateKey);
+            }
             return Convert.ToBase64String(pkcs10.GetDerEncoded());
+        }
+
+        /// <summary>
+        /// Adds the issued certificate to the user's "My" store with the key of the request it
+        /// answers, found by its public key; with no such request it throws. Mono's store links a
+        /// certificate to the key persisted in the container named after the hex of its signature
+        /// hash (the digest of the tbsCertificate), and keeps RSA keys only, so an EC key is left
+        /// out. The restrictions and the password are not looked at.
+        /// </summary>
+        public void InstallResponse(InstallResponseRestrictionFlags Restrictions, string strResponse, EncodingType Encoding,
+            string strPassword)
+        {
+            byte[] raw = Convert.FromBase64String(strResponse);
+            X509Certificate issued = new X509CertificateParser().ReadCertificate(raw);
+            AsymmetricKeyParameter publicKey = issued.GetPublicKey();
+            CX509PrivateKey key;
+            lock (Pending)
+            {
+                key = Pending.Find(pending => pending.KeyPair.Public.Equals(publicKey));
+            }
+            if (key == null)
+            {
+                throw new System.Security.Cryptography.CryptographicException("Cannot find object or property. (No request for this certificate)");
+            }
+
+            if (key.KeyPair.Private is RsaPrivateCrtKeyParameters rsaKey)
+            {
+                string digest = issued.SigAlgName.ToUpperInvariant().Split(new[] { "WITH" }, StringSplitOptions.None)[0];
+                var container = new System.Security.Cryptography.CspParameters
+                {
+                    KeyContainerName = Hex.ToHexString(DigestUtilities.CalculateDigest(digest, issued.GetTbsCertificate())).ToUpperInvariant()
+                };
+                using (var persisted = new System.Security.Cryptography.RSACryptoServiceProvider(container))
+                {
+                    persisted.ImportParameters(DotNetUtilities.ToRSAParameters(rsaKey));
+                    // Mono saves the key when this is set, so it comes after the import.
+                    persisted.PersistKeyInCsp = true;
+                }
+            }
+            var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(raw);
+            var store = new System.Security.Cryptography.X509Certificates.X509Store(
+                System.Security.Cryptography.X509Certificates.StoreName.My,
+                System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
+            store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+            store.Add(certificate);
+            store.Close();
+            lock (Pending)
+            {
+                Pending.Remove(key);
+            }
         }
     }
 }

@@ -124,18 +124,23 @@ namespace RequestGenerator.Tests
         }
 
         [Fact]
-        public void InstallcertInAWindowsProviderAddsToTheUsersStore()
+        public void InstallcertInAWindowsProviderAddsToTheUsersStoreWithTheRequestsKey()
         {
-            byte[] certificate = TestToken.Issue("CN=Windows User,C=AZ", TestToken.NewRsaKey().Public).GetEncoded();
+            Pkcs10CertificationRequest request = Request(WindowsCsp + "&DN=2&" + Fields);
+            byte[] certificate = TestToken.Issue("CN=Windows User,C=AZ", request.GetPublicKey()).GetEncoded();
             Assert.Equal("0", Service.Get("installcert/?" + WindowsCsp + "&cert=" + Uri.EscapeDataString(Convert.ToBase64String(certificate))));
 
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            X509Certificate2 installed = new X509Certificate2(certificate);
-            Assert.Contains(installed, store.Certificates.Cast<X509Certificate2>());
+            X509Certificate2 installed = store.Certificates.Cast<X509Certificate2>().Single(stored => stored.RawData.SequenceEqual(certificate));
+            Assert.True(installed.HasPrivateKey);
+            Assert.Equal(installed.PublicKey.Key.ToXmlString(false), installed.PrivateKey.ToXmlString(false));
             store.Remove(installed);
             store.Close();
 
+            // A certificate for a key no request was made for.
+            byte[] stranger = TestToken.Issue("CN=Stranger,C=AZ", TestToken.NewRsaKey().Public).GetEncoded();
+            Assert.Equal("500", Service.Get("installcert/?" + WindowsCsp + "&cert=" + Uri.EscapeDataString(Convert.ToBase64String(stranger))));
             Assert.Equal("500", Service.Get("installcert/?" + WindowsCsp + "&cert=notacert"));
         }
     }
