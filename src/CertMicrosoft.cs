@@ -1,7 +1,6 @@
 using CERTENROLLLib;
 using System;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 
 namespace RequestGenerator
 {

@@ -4,10 +4,6 @@
 // and the PKCS#10 request is built and signed here rather than by a Windows provider. An issued
 // certificate goes into Mono's "My" store with its RSA key.
 
-// CertMicrosoft.cs also imports System.Security.Cryptography.X509Certificates, which has its own
-// X509KeyUsageFlags; this alias makes the name there mean the CertEnroll one.
-global using X509KeyUsageFlags = CERTENROLLLib.X509KeyUsageFlags;
-
 using System;
 using System.Collections;
 using System.Collections.Generic;
