@@ -160,7 +160,13 @@ namespace CERTENROLLLib
                 generator = new ECKeyPairGenerator();
                 generator.Init(new ECKeyGenerationParameters(Algorithm.Oid, new SecureRandom()));
             }
-            KeyPair = generator.GenerateKeyPair();
+            // Mono's store drops an RSA key whose private exponent is a byte shorter than the
+            // modulus (its encoding keeps the padding zero), so such a key is made again.
+            do
+            {
+                KeyPair = generator.GenerateKeyPair();
+            }
+            while (KeyPair.Private is RsaPrivateCrtKeyParameters rsaKey && (rsaKey.Exponent.BitLength + 7) / 8 < (Length + 7) / 8);
         }
     }
 
