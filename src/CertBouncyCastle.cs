@@ -715,21 +715,21 @@ namespace RequestGenerator
             string csrCertificate = "";
             try
             {
-                string code = "";
+                string userPin = "";
                 string dateTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
                 Log.Add("CreateCSR", "Before GenerateKeyPair", "", false);
                 int slotInd = 0;
 
                 // dateTime becomes the label of both new keys. It is passed on to the request
                 // builder below together with the PIN and the slot position.
-                string result = CS1_GenerateKeyPair(request.CSP, dateTime, request.KeyType, Convert.ToInt32(keyLength), request.EcParams, out code, PIN, out slotInd);
+                string result = GenerateKeyPair(request.CSP, dateTime, request.KeyType, Convert.ToInt32(keyLength), request.EcParams, out userPin, PIN, out slotInd);
                 Log.Add("CreateCSR", "After GenerateKeyPair", "", false);
 
-                // code is the PIN handed back by key generation. It is empty when the dialog was
+                // userPin is the PIN handed back by key generation. It is empty when the dialog was
                 // cancelled or generation stopped before login. result is "" or "/" when no key
                 // pair was read back, so any of these three values means there is no key to sign
                 // the request with.
-                if (code == "" || result == "" || result == "/") { return ""; }
+                if (userPin == "" || result == "" || result == "/") { return ""; }
 
 
                 string dllPath = request.CSP.Dll;
@@ -752,7 +752,7 @@ namespace RequestGenerator
 
                 Pkcs10CertificationRequest_pkcs11 pkcs10 =
                     new Pkcs10CertificationRequest_pkcs11(request.KeyType, request.SignatureAlgorithmName, ConvertBCSignAlg2PKCS11(request.SignatureAlgorithmName),
-                    x509Name, setSan, dllPath, code, dateTime, slotInd);
+                    x509Name, setSan, dllPath, userPin, dateTime, slotInd);
 
                 Byte[] infoEncoded = pkcs10.GetEncoded(); //PKCS10
                 // The result is the DER request in Base64 with no PEM header lines.
@@ -1158,7 +1158,7 @@ namespace RequestGenerator
             return (int)pkcs11Alg;
         }
 
-        private static Org.BouncyCastle.Asn1.DerSet CS_BuildPKCS10Attributes()
+        private static Org.BouncyCastle.Asn1.DerSet BuildPKCS10Attributes()
         {
             Org.BouncyCastle.Asn1.DerSet attrSet = new Org.BouncyCastle.Asn1.DerSet();
 
@@ -1171,7 +1171,7 @@ namespace RequestGenerator
         /// decimal for RSA, e.g. "65537/" followed by the modulus digits, and the curve parameters
         /// as hex for EC. userPin receives the PIN used, or "" when none was obtained.
         /// </summary>
-        private static string CS1_GenerateKeyPair(CryptoServiceProvider CSP, string KeyLabel, KeyType keyType, int KeyLength, string EcParams, out string userPin, string PIN, out int slotInd)
+        private static string GenerateKeyPair(CryptoServiceProvider CSP, string KeyLabel, KeyType keyType, int KeyLength, string EcParams, out string userPin, string PIN, out int slotInd)
         {
             slotInd = 0;
             string[] KeyPairs = new string[2];
@@ -1382,19 +1382,19 @@ namespace RequestGenerator
 
                         Log.Add("CreateCSR", "GenerateKeyPair. Before find public key", "", false);
                         //generated key must find here
-                        List<ObjectAttribute> attributes_ = new List<ObjectAttribute>();
-                        attributes_.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY));
-                        attributes_.Add(new ObjectAttribute(CKA.CKA_LABEL, KeyLabel));
-                        attributes_.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
-                        List<ObjectHandle> foundObjects_ = session.FindAllObjects(attributes_);
-                        Log.Add("CreateCSR", "GenerateKeyPair. After find public key (foundObjects.Count: " + foundObjects_.Count + ")", "",false);
+                        List<ObjectAttribute> publicKeySearchAttributes = new List<ObjectAttribute>();
+                        publicKeySearchAttributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY));
+                        publicKeySearchAttributes.Add(new ObjectAttribute(CKA.CKA_LABEL, KeyLabel));
+                        publicKeySearchAttributes.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
+                        List<ObjectHandle> foundPublicKeys = session.FindAllObjects(publicKeySearchAttributes);
+                        Log.Add("CreateCSR", "GenerateKeyPair. After find public key (foundObjects.Count: " + foundPublicKeys.Count + ")", "",false);
 
                         // The handle returned by GenerateKeyPair is replaced by a search on the
                         // label. If no public key carries that label, indexing the empty list
                         // throws and the catch below runs. If two keys share the label, for
                         // instance from two requests made in the same second, the first one found
                         // is used.
-                        publicKeyHandle = foundObjects_[0];
+                        publicKeyHandle = foundPublicKeys[0];
 
                         List<CKA> keyAttributes = new List<CKA>();
                         keyAttributes.Add(CKA.CKA_LABEL);
