@@ -43,7 +43,6 @@ namespace RequestGenerator
 
             try
             {
-                string[] KeyPairs = new string[2];
                 string userPin = "";
 
                 string dllPath = CSPObj.Dll;
@@ -203,8 +202,7 @@ namespace RequestGenerator
                                     certAttributes.Add(CKA.CKA_CLASS);
                                     certAttributes.Add(CKA.CKA_VALUE);
 
-                                    List<ObjectAttribute> certificateResults = null;
-                                    certificateResults = session.GetAttributeValue(foundObjects[z], certAttributes);
+                                    List<ObjectAttribute> certificateResults = session.GetAttributeValue(foundObjects[z], certAttributes);
                                     string labelHex = BitConverter.ToString(certificateResults[0].GetValueAsByteArray());
                                     string certTypeHex = BitConverter.ToString(certificateResults[1].GetValueAsByteArray());
                                     string classHex = BitConverter.ToString(certificateResults[2].GetValueAsByteArray());
@@ -293,7 +291,6 @@ namespace RequestGenerator
 
             try
             {
-                string[] KeyPairs = new string[2];
                 string userPin = "";
 
                 string dllPath = CSPObj.Dll;
@@ -437,8 +434,7 @@ namespace RequestGenerator
                                 certAttributes.Add(CKA.CKA_CLASS);
                                 certAttributes.Add(CKA.CKA_VALUE);
 
-                                List<ObjectAttribute> certificateResults = null;
-                                certificateResults = session.GetAttributeValue(foundObjects[i], certAttributes);
+                                List<ObjectAttribute> certificateResults = session.GetAttributeValue(foundObjects[i], certAttributes);
 
                                 string labelHex = BitConverter.ToString(certificateResults[0].GetValueAsByteArray());
                                 string certTypeHex = BitConverter.ToString(certificateResults[1].GetValueAsByteArray());
@@ -546,7 +542,6 @@ namespace RequestGenerator
 
         public static ProofResp SignData(CryptoServiceProvider CSPObj, string data, string PIN = "", bool showmessage = false)
         {
-            string provider = CSPObj.Name;
             ProofResp resp = new ProofResp();
             // The full token check runs first, including login and the one-certificate rule. Its
             // error code and message are passed through unchanged.
@@ -598,8 +593,6 @@ namespace RequestGenerator
         {
             try
             {
-                string[] KeyPairs = new string[2];
-                string provider = CSPObj.Name;
                 string dllPath = CSPObj.Dll;
 
                 if (dllPath == "")
@@ -684,7 +677,6 @@ namespace RequestGenerator
         /// </summary>
         public static string CreateRequest(CertificateRequestData request)
         {
-            string AlgorithmName = request.CSP.Name;
             int keyLength = request.KeyLength;
             int UserType = request.DN;
             string Surname = request.Surname;
@@ -722,7 +714,7 @@ namespace RequestGenerator
 
                 // dateTime becomes the label of both new keys. It is passed on to the request
                 // builder below together with the PIN and the slot position.
-                string result = GenerateKeyPair(request.CSP, dateTime, request.KeyType, Convert.ToInt32(keyLength), request.EcParams, out userPin, PIN, out slotInd);
+                string result = GenerateKeyPair(request.CSP, dateTime, request.KeyType, keyLength, request.EcParams, out userPin, PIN, out slotInd);
                 Log.Add("CreateCSR", "After GenerateKeyPair", "", false);
 
                 // userPin is the PIN handed back by key generation. It is empty when the dialog was
@@ -792,10 +784,8 @@ namespace RequestGenerator
         private static Asn1Set GetAttributes(IList<string> SANDnsNames, IList<IPAddress> SANIpAddresses)
         {
 
-            var
-            attrs = new DerSet();
-            var
-            sanList = new List<GeneralName>(SANDnsNames.Count + SANIpAddresses.Count);
+            var attrs = new DerSet();
+            var sanList = new List<GeneralName>(SANDnsNames.Count + SANIpAddresses.Count);
             sanList.AddRange(SANDnsNames.Select(dns => new GeneralName(GeneralName.DnsName, dns)));
             // The GeneralName constructor parses the address text back into octets: 4 bytes for
             // IPv4, 16 for IPv6.
@@ -1158,9 +1148,9 @@ namespace RequestGenerator
             return (int)pkcs11Alg;
         }
 
-        private static Org.BouncyCastle.Asn1.DerSet BuildPKCS10Attributes()
+        private static DerSet BuildPKCS10Attributes()
         {
-            Org.BouncyCastle.Asn1.DerSet attrSet = new Org.BouncyCastle.Asn1.DerSet();
+            DerSet attrSet = new DerSet();
 
             return attrSet;
         }
@@ -1174,7 +1164,6 @@ namespace RequestGenerator
         private static string GenerateKeyPair(CryptoServiceProvider CSP, string KeyLabel, KeyType keyType, int KeyLength, string EcParams, out string userPin, string PIN, out int slotInd)
         {
             slotInd = 0;
-            string[] KeyPairs = new string[2];
             string modulus = "";
             string exponent = "";
             string keyPair = "";
@@ -1300,8 +1289,7 @@ namespace RequestGenerator
                                 certAttributes.Add(CKA.CKA_CLASS);
                                 certAttributes.Add(CKA.CKA_VALUE);
 
-                                List<ObjectAttribute> certificateResults = null;
-                                certificateResults = session.GetAttributeValue(foundObjects[i], certAttributes);
+                                List<ObjectAttribute> certificateResults = session.GetAttributeValue(foundObjects[i], certAttributes);
                                 string labelHex = BitConverter.ToString(certificateResults[0].GetValueAsByteArray());
                                 string certTypeHex = BitConverter.ToString(certificateResults[1].GetValueAsByteArray());
                                 string classHex = BitConverter.ToString(certificateResults[2].GetValueAsByteArray());
@@ -1366,7 +1354,7 @@ namespace RequestGenerator
                         Mechanism mechanism = null;
                         if (keyType == KeyType.RSA)
                         {
-                            mechanism = new Mechanism((ulong)Convert.ToUInt32("0"));// CKM_RSA_PKCS_KEY_PAIR_GEN
+                            mechanism = new Mechanism(CKM.CKM_RSA_PKCS_KEY_PAIR_GEN);
                         }
                         else
                         {
@@ -1410,17 +1398,10 @@ namespace RequestGenerator
 
                         List<ObjectAttribute> keyResults = session.GetAttributeValue(publicKeyHandle, keyAttributes);
 
-                        keyResults[0].GetValueAsByteArray();
                         if (keyType == KeyType.RSA)
                         {
                             byte[] expBytes = keyResults[1].GetValueAsByteArray();
                             byte[] modBytes = keyResults[2].GetValueAsByteArray();
-
-                            exponent = System.BitConverter.ToString(expBytes);
-                            modulus = System.BitConverter.ToString(modBytes);
-                            KeyPairs[0] = exponent;
-                            KeyPairs[1] = modulus;
-
 
                             // The sign argument 1 reads the bytes as unsigned big-endian, so a
                             // modulus with a high first byte is not taken as negative. Example: 01

@@ -269,7 +269,6 @@ namespace RequestGenerator
         /// </summary>
         public static int InstallCert(CryptoServiceProvider CSPObj, string cert, string PIN, bool exportable)
         {
-            string CSPName = CSPObj.Name;
             try
             {
                 Log.Add("InstallCertMicrosoft", "Before install cert", "", false);
@@ -289,10 +288,8 @@ namespace RequestGenerator
                 objEnroll.InstallResponse(InstallResponseRestrictionFlags.AllowUntrustedRoot,
                     cert, EncodingType.XCN_CRYPT_STRING_BASE64, PIN);
 
-                int res = 0;
-
                 Log.Add("InstallCertMicrosoft", "After install cert", "", false);
-                return res;
+                return 0;
             }
             catch (Exception ex)
             {

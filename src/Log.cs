@@ -58,7 +58,7 @@ namespace RequestGenerator
                     sw.Close();
                 }
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 // ignore errors when writing logs
             }

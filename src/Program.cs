@@ -37,8 +37,7 @@ namespace RequestGenerator
                 runhidden = false;
             if (runhidden)
             {
-                IntPtr hWnd;
-                hWnd = GetConsoleWindow();
+                IntPtr hWnd = GetConsoleWindow();
                 ShowWindow(hWnd, 0);
             }
 
