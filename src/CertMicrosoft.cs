@@ -31,9 +31,7 @@ namespace RequestGenerator
 
             Log.Add("CreateCSR", "Create all the objects that will be required", "", false);
             CX509CertificateRequestPkcs10 objPkcs10 = new CX509CertificateRequestPkcs10Class();
-            CX509PrivateKey objPrivateKey = new CX509PrivateKey();
-            CCspInformation objCspInformation = new CCspInformation();
-            CCspInformations objCspInformations = new CCspInformations();
+            CX509PrivateKey objPrivateKey;
             CX500DistinguishedName objDN = new CX500DistinguishedName();
             CX509Enrollment objEnroll = new CX509Enrollment();
             CObjectIds objObjectIds = new CObjectIds();

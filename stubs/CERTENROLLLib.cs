@@ -92,14 +92,6 @@ namespace CERTENROLLLib
         AlgorithmFlagsNone
     }
 
-    public class CCspInformation
-    {
-    }
-
-    public class CCspInformations
-    {
-    }
-
     public class CObjectId
     {
         internal DerObjectIdentifier Oid;
